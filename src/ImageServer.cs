@@ -50,7 +50,7 @@ namespace TWAINClient
         {
             Bitmap result = source;
 
-            Bitmap bitmapOriginal = Util.ImageUtil.TransformBitmap(result, Angle, VFlip, HFlip);
+            Bitmap bitmapOriginal = ImageUtil.TransformBitmap(result, Angle, VFlip, HFlip);
             result.Dispose();
             result = bitmapOriginal;
 
@@ -63,7 +63,7 @@ namespace TWAINClient
                 {
                     // Crops by PixelRegion, not CropRectangle, so both must describe the same
                     // area.
-                    Bitmap target = Util.ImageUtil.CropImage(result, this.PixelRegion);
+                    Bitmap target = ImageUtil.CropImage(result, this.PixelRegion);
                     result.Dispose();
                     result = target;
                 }
