@@ -81,7 +81,13 @@ namespace TWAINClient
         public override bool grab()
         {
             // Reports success only once an ImageBuffer has been assigned.
-            return this.ImageBuffer != null;
+            if (this.ImageBuffer == null)
+            {
+                return false;
+            }
+
+            m_bmpImage = CropRotateImage(this.ImageBuffer.Bitmap);
+            return true;
         }
 
         public override eSettingError setSettingData(string data)
