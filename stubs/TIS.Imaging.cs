@@ -424,6 +424,12 @@ namespace TIS.Imaging
 			WDR = bool.Parse(state[4]);
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			_timer.Dispose();
+			base.Dispose(disposing);
+		}
+
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			base.OnPaint(e);
