@@ -292,8 +292,20 @@ public class ClientTests : IDisposable
 	[Fact]
 	public void RequestsRaiseTheMainWindowsJobs()
 	{
+		var answers = new StringWriter();
+		var output = Console.Out;
+		Console.SetIn(new StringReader("get\n"));
+		Console.SetOut(answers);
 		ic.Device = RangeCamera;
 		var main = Start();
+		for (var i = 0; i < 100 && answers.ToString() == ""; i++)
+		{
+			Application.DoEvents();
+			System.Threading.Thread.Sleep(20);
+		}
+		Console.SetOut(output);
+		Assert.Equal("True " + Environment.NewLine, answers.ToString());
+
 		var server = (ImageServer)Member(main, "_imageServer");
 		Assert.Equal("True", server.request("settings"));
 		Assert.True(Application.OpenForms.OfType<Configuration>().Single().Visible);
