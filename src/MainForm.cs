@@ -15,11 +15,10 @@ namespace TWAINClient
 		public MainForm(string deviceState)
 		{
 			InitializeComponent();
-			_deviceStateFile = deviceState;
 
-			if (File.Exists(_deviceStateFile))
+			if (File.Exists(deviceState))
 			{
-				icImagingControl.LoadDeviceStateFromFile(_deviceStateFile);
+				icImagingControl.LoadDeviceStateFromFile(deviceState);
 			}
 			if (Properties.Settings.Default.ForceWDR && icImagingControl.DeviceValid)
 			{
@@ -27,7 +26,7 @@ namespace TWAINClient
 			}
 			icImagingControl.DeviceFrameFilters.Add(icImagingControl.FrameFilterCreate(_contrastFilter));
 
-			_configuration = new Configuration(icImagingControl, TryStartLive, _deviceStateFile);
+			_configuration = new Configuration(icImagingControl, TryStartLive, deviceState);
 			_imageServer.CloseServer += (s, e) => Close();
 			_imageServer.ShowDeviceSettings += (s, e) => _configuration.Show();
 			_imageServer.StartLiveDisplay += (s, e) =>
@@ -257,11 +256,6 @@ namespace TWAINClient
 		private readonly ContrastFilter _contrastFilter = new ContrastFilter();
 		private readonly ImageServer _imageServer = new ImageServer { CropRectangle = new RectangleF(0, 0, 1, 1) };
 		private Point _dragStart;
-
-		/// <summary>
-		/// File the device state is loaded from at start and saved to by the Configuration dialog.
-		/// </summary>
-		private string _deviceStateFile;
 
 		private System.Windows.Forms.Panel panelTools;
 		private System.Windows.Forms.Button btnSnap;
