@@ -44,7 +44,8 @@ namespace TWAINClient
             return true;
         }
         /// <summary>
-        /// Takes ownership of source and disposes it; callers must use only the returned bitmap.
+        /// Takes ownership of source and disposes it; callers must use only the returned bitmap,
+        /// which is null when the crop fails.
         /// </summary>
         Bitmap CropRotateImage(Bitmap source)
         {
@@ -67,7 +68,7 @@ namespace TWAINClient
                     result.Dispose();
                     result = target;
                 }
-                catch (Exception ex) { Console.WriteLine(ex.ToString()); }
+                catch (Exception ex) { Console.WriteLine(ex.ToString()); result.Dispose(); result = null; }
             }
 
             return result;
@@ -80,14 +81,14 @@ namespace TWAINClient
 
         public override bool grab()
         {
-            // Reports success only once an ImageBuffer has been assigned.
+            // Reports success only once an ImageBuffer has been assigned and its crop succeeds.
             if (this.ImageBuffer == null)
             {
                 return false;
             }
 
             m_bmpImage = CropRotateImage(this.ImageBuffer.Bitmap);
-            return true;
+            return m_bmpImage != null;
         }
 
         public override eSettingError setSettingData(string data)

@@ -38,10 +38,14 @@ namespace Util
 		}
 
 		/// <summary>
-		/// Returns a new bitmap of the region, which must lie inside the source.
+		/// Returns a new bitmap of the region, which must lie inside the source and not be empty.
 		/// </summary>
 		public static Bitmap CropImage(Bitmap source, Rectangle region)
 		{
+			if (region.Width == 0 || region.Height == 0)
+			{
+				throw new System.ArgumentException("The crop region " + region + " is empty.");
+			}
 			return source.Clone(region, source.PixelFormat);
 		}
 	}

@@ -287,6 +287,11 @@ public class ClientTests : IDisposable
 			Assert.Equal(region.X * 255 / 479, image.GetPixel(0, 0).G);
 		}
 		File.Delete(file);
+
+		// A straight drag selects no area: the crop fails, and so does the grab.
+		Member(video, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, video.Width / 2, 0, 0));
+		Assert.Equal("False", server.request("grab " + file));
+		Assert.False(File.Exists(file));
 	}
 
 	[Fact]
