@@ -49,11 +49,8 @@ namespace TWAINClient
         /// </summary>
         Bitmap CropRotateImage(Bitmap source)
         {
-            Bitmap result = source;
-
-            Bitmap bitmapOriginal = ImageUtil.TransformBitmap(result, Angle, VFlip, HFlip);
-            result.Dispose();
-            result = bitmapOriginal;
+            Bitmap result = ImageUtil.TransformBitmap(source, Angle, VFlip, HFlip);
+            source.Dispose();
 
             RectangleF cropRectangle = CropRectangle;
             // Crops only when the normalized rectangle is not the full frame, e.g. X=0, Y=0,
