@@ -67,10 +67,9 @@ namespace TWAINClient
             }
             public unsafe void Transform(TIS.Imaging.IFrame src, TIS.Imaging.IFrame dest)
             {
-                byte* srcp = src.Ptr;
                 // RGB32 uses 4 bytes per pixel, so the stride is the width times 4. For example, a
                 // 640-pixel row is 2560 bytes. This assumes rows carry no padding.
-                ContrastFilter((void*)dest.Ptr, (void*)srcp, src.FrameType.Width, src.FrameType.Height, src.FrameType.Width * 4, 0);
+                ContrastFilter(dest.Ptr, src.Ptr, src.FrameType.Width, src.FrameType.Height, src.FrameType.Width * 4, 0);
             }
             public bool Enabled
             {
@@ -78,7 +77,7 @@ namespace TWAINClient
                 {
                     // Enabled is derived only from Contrast, so a zero contrast reports the filter
                     // inactive.
-                    return _contrast == 0 ? false : true;
+                    return _contrast != 0;
                 }
                 set { }
             }
