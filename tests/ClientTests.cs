@@ -295,7 +295,7 @@ public class ClientTests : IDisposable
 	}
 
 	[Fact]
-	public void RequestsRaiseTheMainWindowsJobs()
+	public void RequestsRaiseTheMainWindowsEvents()
 	{
 		var answers = new StringWriter();
 		var output = Console.Out;
